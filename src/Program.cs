@@ -79,6 +79,7 @@ namespace TestIO
             }
 
             ProcessStartInfo procInfo = new ProcessStartInfo();
+            procInfo.FileName = args[0];
             procInfo.UseShellExecute = true;
             procInfo.WorkingDirectory = Environment.CurrentDirectory;
             procInfo.Verb = "runas";
