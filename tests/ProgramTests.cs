@@ -7,7 +7,7 @@ namespace TestIO.Tests
     using System.Text.RegularExpressions;
     using Xunit;
 
-    // One class, so the tests share the stand-in's one machine and the console one at a time.
+    // One class, so the tests run one at a time: they swap the console's output.
     public class ProgramTests
     {
         private static readonly string Folder = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
