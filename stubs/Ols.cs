@@ -84,11 +84,16 @@ namespace OpenLibSys
             }
 
             Ports[port] = value;
-            if (port == 0x204 && eflashPorts && Ports[0x201] == 0xFE)
+            if (port != 0x204 || !eflashPorts)
+            {
+                return;
+            }
+
+            if (Ports[0x201] == 0xFE)
             {
                 EndEflashCommand();
             }
-            else if (port == 0x204 && eflashPorts && Ports[0x201] == 0xFD)
+            else if (Ports[0x201] == 0xFD)
             {
                 SendEflashByte(value);
             }
