@@ -13,7 +13,8 @@ namespace TestIO
 
         private static void Main(string[] args)
         {
-            if (args.Length != 1)
+            // A relaunched copy also carries the runas marker after the file.
+            if (args.Length != 1 && !(args.Length == 2 && args[1].Equals("runas")))
             {
                 Console.WriteLine("Please input: TestIO xxx.xx");
                 return;
@@ -31,7 +32,7 @@ namespace TestIO
             {
                 // The file is opened only to prove it exists and can be read before elevation and
                 // driver start-up.
-                File.OpenRead(str);
+                File.OpenRead(str).Close();
             }
             catch
             {
@@ -83,7 +84,7 @@ namespace TestIO
             procInfo.UseShellExecute = true;
             procInfo.WorkingDirectory = Environment.CurrentDirectory;
             procInfo.Verb = "runas";
-            procInfo.Arguments = "runas";
+            procInfo.Arguments = "\"" + args[1] + "\" runas";
             try
             {
                 // Process.Start throws when elevation is declined, and that is reported as false.
@@ -335,6 +336,7 @@ namespace TestIO
                 if (data != expected)
                 {
                     Console.WriteLine(".......Fail\r\n");
+                    fs2.Close();
                     return;
                 }
 

@@ -5,6 +5,7 @@ namespace TestIO.Tests
     using System.IO;
     using System.Reflection;
     using System.Text.RegularExpressions;
+    using System.Threading.Tasks;
     using Xunit;
 
     // One class, so the tests run one at a time: they swap the console's output.
@@ -50,19 +51,36 @@ namespace TestIO.Tests
         }
 
         [Fact]
-        public void NonAdministratorRestartsOnceWithTheRunasMarker()
+        public void NonAdministratorRestartsWithTheFileAndTheRunasMarker()
         {
-            // As nobody, the program starts itself again with the one argument runas, which then
-            // looks for a file of that name.
+            // As nobody, the program opens fw.bin, starts itself again with fw.bin and runas, and
+            // that copy opens fw.bin too. fw.bin is a pipe, so each open waits for one here.
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.Copy(Path.Combine(Folder, "TestIO.exe"), Path.Combine(dir, "TestIO.exe"));
-            File.WriteAllBytes(Path.Combine(dir, "fw.bin"), new byte[16]);
+            string pipe = Path.Combine(dir, "fw.bin");
+            RunProcess("mkfifo", "-m 666 fw.bin", dir);
 
-            string output = RunProcess("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono TestIO.exe fw.bin", dir);
+            Task<string> run = Task.Run(() => RunProcess("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono TestIO.exe fw.bin", dir));
 
-            Assert.Equal("File Not Found", output.Trim());
+            Assert.True(OpenedByReader(pipe), "first copy");
+            Assert.True(OpenedByReader(pipe), "relaunched copy");
+            Assert.Equal("", run.Result.Trim());
             Directory.Delete(dir, true);
+        }
+
+        // Opens the pipe for writing, which waits until a reader opens it too.
+        private static bool OpenedByReader(string pipe)
+        {
+            Task open = Task.Run(() => new FileStream(pipe, FileMode.Open, FileAccess.Write).Close());
+            if (open.Wait(10000))
+            {
+                return true;
+            }
+
+            // No reader came: open one here, so the waiting open returns.
+            new FileStream(pipe, FileMode.Open, FileAccess.Read).Close();
+            return false;
         }
 
         private static void FlashAndReadBack()
