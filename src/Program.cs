@@ -396,34 +396,36 @@ namespace TestIO
             o.WriteIoPortByte(0x204, DR);
         }
 
+        /// <summary>
+        /// This is the same sequence as Erase_Eflash_1K, but with command 0xD8 and the address
+        /// fixed at 0.
+        /// </summary>
         public static void Erase_Eflash_64K()
         {
             byte value;
             Ols o = new Ols();
 
-            // The page erase uses the same sequence but with command 0xD8, and the address is
-            // fixed at 0.
-            WriteSMIMAR3100(0xFE, 0x00);
-
             // BTCR
-            WriteSMIMAR3100(0xFD, 0x06);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR1
-            WriteSMIMAR3100(0xFE, 0x00);
+            WriteSMIMAR3100(0xFD, 0x06);
 
             // BTCR
-            WriteSMIMAR3100(0xFD, 0xD8);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR0
+            WriteSMIMAR3100(0xFD, 0xD8);
+
             o.WriteIoPortByte(0x204, 0x00); // Write EFLASHADDR(19:16) = 0 //ECINDDR
 
             o.WriteIoPortByte(0x204, 0x00); // Write EFLASHADDR(15:8) = 0
 
             o.WriteIoPortByte(0x204, 0x00); // Write EFLASHADDR(7:0) = 0
 
+            // BTCR
             WriteSMIMAR3100(0xFE, 0x00);
 
-            // BTCR
             WriteSMIMAR3100(0xFD, 0x05);
 
             // Polling EEFBUSY, to see if finished.
@@ -447,30 +449,30 @@ namespace TestIO
         {
             byte value;
             Ols o = new Ols();
-            WriteSMIMAR3100(0xFE, 0x00);
-
             // BTCR
-            WriteSMIMAR3100(0xFD, 0x06);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR1
-            WriteSMIMAR3100(0xFE, 0x00);
+            WriteSMIMAR3100(0xFD, 0x06);
 
             // BTCR
-            WriteSMIMAR3100(0xFD, 0xD7);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR0
-            o.WriteIoPortByte(0x204, FA2);
+            WriteSMIMAR3100(0xFD, 0xD7);
 
             // Write EFLASHADDR(19:16)
-            o.WriteIoPortByte(0x204, FA1);
+            o.WriteIoPortByte(0x204, FA2);
 
             // Write EFLASHADDR(15:8)
-            o.WriteIoPortByte(0x204, FA0);
+            o.WriteIoPortByte(0x204, FA1);
 
             // Write EFLASHADDR(7:0)
-            WriteSMIMAR3100(0xFE, 0x00);
+            o.WriteIoPortByte(0x204, FA0);
 
             // BTCR
+            WriteSMIMAR3100(0xFE, 0x00);
+
             WriteSMIMAR3100(0xFD, 0x05);
 
             // Polling EEFBUSY, to see if finished.
@@ -481,30 +483,29 @@ namespace TestIO
             }
             while (value != 0);
 
-            WriteSMIMAR3100(0xFE, 0x00);
-
             // BTCR
+            WriteSMIMAR3100(0xFE, 0x00);
         }
 
         public static byte Read_Eflash_1Byte(byte FA2, byte FA1, byte FA0)
         {
             Ols o = new Ols();
             byte value;
+            // BTCR
             WriteSMIMAR3100(0xFE, 0x00);
 
-            // BTCR
+            // ECINDAR1
             WriteSMIMAR3100(0xFD, 0x0B);
 
-            // ECINDAR1
+            // Write EFLASHADDR(19:16)
             o.WriteIoPortByte(0x204, FA2);
 
-            // Write EFLASHADDR(19:16)
+            // Write EFLASHADDR(15:8)
             o.WriteIoPortByte(0x204, FA1);
 
-            // Write EFLASHADDR(15:8)
+            // Write EFLASHADDR(7:0)
             o.WriteIoPortByte(0x204, FA0);
 
-            // Write EFLASHADDR(7:0)
             o.WriteIoPortByte(0x204, 0x00);
 
             // After the three address bytes, 0x00 is written before the first read. Later reads of
@@ -528,27 +529,27 @@ namespace TestIO
         public static void Write_Eflash_1Byte(byte FA2, byte FA1, byte FA0, byte Da)
         {
             Ols o = new Ols();
-            WriteSMIMAR3100(0xFE, 0x00);
-
             // BTCR
-            WriteSMIMAR3100(0xFD, 0x06);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR1
-            WriteSMIMAR3100(0xFE, 0x00);
+            WriteSMIMAR3100(0xFD, 0x06);
 
             // BTCR
-            WriteSMIMAR3100(0xFD, 0x02);
+            WriteSMIMAR3100(0xFE, 0x00);
 
             // ECINDAR0
-            o.WriteIoPortByte(0x204, FA2);
+            WriteSMIMAR3100(0xFD, 0x02);
 
             // Write EFLASHADDR(19:16)
-            o.WriteIoPortByte(0x204, FA1);
+            o.WriteIoPortByte(0x204, FA2);
 
             // Write EFLASHADDR(15:8)
-            o.WriteIoPortByte(0x204, FA0);
+            o.WriteIoPortByte(0x204, FA1);
 
             // Write EFLASHADDR(7:0)
+            o.WriteIoPortByte(0x204, FA0);
+
             o.WriteIoPortByte(0x204, Da); // Write EFLASH DATA
         }
 
@@ -565,9 +566,9 @@ namespace TestIO
         {
             byte value;
             Ols o = new Ols();
+            // BTCR
             WriteSMIMAR3100(0xFE, 0x00);
 
-            // BTCR
             WriteSMIMAR3100(0xFD, 0x05);
 
             // Polling EEFBUSY, to see if finished.
@@ -579,9 +580,8 @@ namespace TestIO
             }
             while (value != 0);
 
-            WriteSMIMAR3100(0xFE, 0x00);
-
             // BTCR
+            WriteSMIMAR3100(0xFE, 0x00);
         }
 
         public static void EC_Write_Enable()
