@@ -22,17 +22,17 @@ namespace TestIO
 
             // check file argument  1st
 
-            string str = "";
+            string path = "";
             // The firmware file is looked up in the program's own folder (ApplicationBase), not
             // the working directory. ApplicationBase normally ends with a separator, so the name
             // is appended directly.
-            str = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            str = str + args[0];
+            path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
+            path = path + args[0];
             try
             {
                 // The file is opened only to prove it exists and can be read before elevation and
                 // driver start-up.
-                File.OpenRead(str).Close();
+                File.OpenRead(path).Close();
             }
             catch
             {
@@ -99,11 +99,11 @@ namespace TestIO
             return true;
         }
 
-        private static void Test(string args)
+        private static void Test(string fileName)
         {
             string path = "";
             path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            path = path + args;
+            path = path + fileName;
             Console.WriteLine(path);
 
             FileStream fs = File.OpenRead(path);
@@ -220,7 +220,7 @@ namespace TestIO
         /// The order must hold: enable, erase, blank check, program, verify, exit idle, reset. Each
         /// stage reads the whole 0x0000-0xFFFF range.
         /// </summary>
-        private static void Flash_eflash(string args)
+        private static void Flash_eflash(string fileName)
         {
             // Write Command enable IO port 64c CmdB4
             EC_Write_Enable();
@@ -271,7 +271,7 @@ namespace TestIO
             byte value;
             string path = "";
             path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            path = path + args;
+            path = path + fileName;
 
             FileStream fs = File.OpenRead(path);
 
