@@ -391,7 +391,7 @@ namespace TestIO
 
             o.WriteIoPortByte(0x201, AR1);
 
-            o.WriteIoPortByte(0x200, 0xFF);
+            o.WriteIoPortByte(Host_Indirect_Port, 0xFF);
 
             o.WriteIoPortByte(0x204, DR);
         }
@@ -593,7 +593,7 @@ namespace TestIO
             do
             {
             }
-            while (o.ReadIoPortByte(0x60) != (byte)0xBA);
+            while (o.ReadIoPortByte(0x60) != 0xBA);
         }
 
         public static void EC_Exit_Idle()
